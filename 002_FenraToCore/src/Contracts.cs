@@ -16,3 +16,4 @@ public record ReleaseManifest(
 public record LegalDocument(string Id, string Title, string Version, string Sha256, string Content, string ConfirmationType);
 public record LegalCatalog(string SetId, bool Draft, List<LegalDocument> Documents);
 public record NewsItem(string Title, string Body, string Date);
+public record InstallReport(int Downloaded, int Kept, int Removed, string Version);
