@@ -1,0 +1,29 @@
+using System.Diagnostics;
+
+namespace FenraTo.Core.Tests;
+
+public class UpdaterTests
+{
+    [Fact]
+    public async Task RefusesWhatIsNotTheTrustedLauncherAndStopsAtTheTokenWithoutDpapi()
+    {
+        var stand = new Stand();
+        stand.Release("launcher-1", 1, new() { ["FenraTo.Launcher.exe"] = "x" }, kind: "launcher");
+        var root = Stand.Temp();
+        var state = Directory.CreateDirectory(Path.Combine(root, "state")).FullName;
+        File.WriteAllText(Path.Combine(state, "token.bin"), "dGVzdA==");
+        async Task<string> Apply(string release, string apiBase)
+        {
+            File.WriteAllText(Path.Combine(state, "launcher.json"), await stand.Raw(release));
+            using var updater = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+                [Path.Combine(AppContext.BaseDirectory, "FenraTo.Updater.dll"), "--apply", int.MaxValue.ToString(), root, Path.Combine(state, "launcher.json"), Path.Combine(state, "token.bin"), apiBase]);
+            await updater.WaitForExitAsync();
+            Assert.Equal(1, updater.ExitCode);
+            return File.ReadAllText(Path.Combine(state, "updater-error.txt"));
+        }
+        var trusted = TrustConfig.Embedded().ApiBase;
+        Assert.Contains("Pacote não é uma atualização do launcher.", await Apply("game-1", trusted));
+        Assert.Contains("Origem de atualização não autorizada.", await Apply("launcher-1", "http://127.0.0.1:1/"));
+        Assert.Contains("DPAPI exige Windows.", await Apply("launcher-1", trusted));
+    }
+}
