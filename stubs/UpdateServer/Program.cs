@@ -14,6 +14,9 @@ return 0;
 
 public static class UpdateServer
 {
+    // Read once: the key is embedded in this assembly and never changes while it runs.
+    static readonly string SigningKey = new StreamReader(typeof(UpdateServer).Assembly.GetManifestResourceStream("dev-signing-key.pem")!).ReadToEnd();
+
     /// <summary>
     /// Starts the server on url ("http://127.0.0.1:0" takes a free port); Urls holds the address.
     /// The catalogue is read anew on each request, so it may change while the server runs.
@@ -94,8 +97,7 @@ public static class UpdateServer
     {
         var payload = Encoding.UTF8.GetBytes(document.ToJsonString());
         using var key = ECDsa.Create();
-        using (var pem = new StreamReader(typeof(UpdateServer).Assembly.GetManifestResourceStream("dev-signing-key.pem")!))
-            key.ImportFromPem(pem.ReadToEnd());
+        key.ImportFromPem(SigningKey);
         var signature = key.SignData(payload, HashAlgorithmName.SHA256);
         return Results.Text(Json.Write(new SignedEnvelope("dev", Convert.ToBase64String(payload), Convert.ToBase64String(signature))), "application/json");
     }
