@@ -3,12 +3,13 @@ using FenraTo.Core;
 
 // Any failure, including bad arguments, is caught below, which writes an error note and sets exit
 // code 1.
+string? root = null;
 try
 {
     if (args.Length != 6 || args[0] != "--apply")
         throw new ArgumentException("Uso interno: --apply <parentPID> <launcherRoot> <signedEnvelopeFile> <protectedTokenFile> <apiBase>");
     var parent = int.Parse(args[1]);
-    var root = SafePaths.Root(args[2]);
+    root = SafePaths.Root(args[2]);
     // Both file arguments are reduced to paths relative to the root and checked to lie inside it.
     var signedFile = SafePaths.Inside(root, Path.GetRelativePath(root, Path.GetFullPath(args[3])).Replace('\\','/'), false);
     var tokenPath = SafePaths.Inside(root, Path.GetRelativePath(root, Path.GetFullPath(args[4])).Replace('\\','/'), false);
@@ -41,7 +42,7 @@ try
 catch (Exception exception)
 {
     // Before the root is parsed, the note goes under the updater's own directory.
-    SafePaths.WriteAtomic(SafePaths.Inside(args.Length > 2 ? SafePaths.Root(args[2]) : AppContext.BaseDirectory,
+    SafePaths.WriteAtomic(SafePaths.Inside(root ?? AppContext.BaseDirectory,
         "state/updater-error.txt"), "Autoatualização não concluída: " + exception.Message +
         "\nA instalação anterior foi preservada/recuperada quando a aplicação foi iniciada.\n");
     Environment.ExitCode = 1;

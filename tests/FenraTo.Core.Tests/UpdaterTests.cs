@@ -12,18 +12,25 @@ public class UpdaterTests
         var root = Stand.Temp();
         var state = Directory.CreateDirectory(Path.Combine(root, "state")).FullName;
         File.WriteAllText(Path.Combine(state, "token.bin"), "dGVzdA==");
+        async Task<int> Run(string rootArgument, string apiBase)
+        {
+            using var updater = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+                [Path.Combine(AppContext.BaseDirectory, "FenraTo.Updater.dll"), "--apply", int.MaxValue.ToString(), rootArgument, Path.Combine(state, "launcher.json"), Path.Combine(state, "token.bin"), apiBase]);
+            await updater.WaitForExitAsync();
+            return updater.ExitCode;
+        }
         async Task<string> Apply(string release, string apiBase)
         {
             File.WriteAllText(Path.Combine(state, "launcher.json"), await stand.Raw(release));
-            using var updater = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                [Path.Combine(AppContext.BaseDirectory, "FenraTo.Updater.dll"), "--apply", int.MaxValue.ToString(), root, Path.Combine(state, "launcher.json"), Path.Combine(state, "token.bin"), apiBase]);
-            await updater.WaitForExitAsync();
-            Assert.Equal(1, updater.ExitCode);
+            Assert.Equal(1, await Run(root, apiBase));
             return File.ReadAllText(Path.Combine(state, "updater-error.txt"));
         }
         var trusted = TrustConfig.Embedded().ApiBase;
         Assert.Contains("Pacote não é uma atualização do launcher.", await Apply("game-1", trusted));
         Assert.Contains("Origem de atualização não autorizada.", await Apply("launcher-1", "http://127.0.0.1:1/"));
         Assert.Contains("DPAPI exige Windows.", await Apply("launcher-1", trusted));
+        // A root the parser rejects still ends with the note, under the updater's own folder.
+        Assert.Equal(1, await Run("", trusted));
+        Assert.Contains("Autoatualização não concluída", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state", "updater-error.txt")));
     }
 }
