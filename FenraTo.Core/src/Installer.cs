@@ -10,9 +10,9 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
     public string Root { get; } = SafePaths.Root(root);
     string Meta(string name) => SafePaths.Inside(Root, ".fenrato/" + name, false);
     FileStream Lock(){Directory.CreateDirectory(Root);Directory.CreateDirectory(Meta(""));return new(Meta("operation.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
-    public (Core.ReleaseManifest Release,string Raw)? Installed()
+    public (ReleaseManifest Release,string Raw)? Installed()
     {
-        var p=Meta("installed.json");if(!File.Exists(p))return null;var raw=File.ReadAllText(p);var m=Authenticity.Verify<Core.ReleaseManifest>(raw,trust);Authenticity.Validate(m,true);return(m,raw);
+        var p=Meta("installed.json");if(!File.Exists(p))return null;var raw=File.ReadAllText(p);var m=Authenticity.Verify<ReleaseManifest>(raw,trust);Authenticity.Validate(m,true);return(m,raw);
     }
     public static bool IsGameRunning(string root,string entry)
     {
@@ -28,9 +28,9 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
         }
         return false;
     }
-    public async Task<List<Core.ReleaseFile>> MissingAsync(Core.ReleaseManifest manifest,IProgress<TransferProgress>? progress=null,CancellationToken ct=default)
+    public async Task<List<ReleaseFile>> MissingAsync(ReleaseManifest manifest,IProgress<TransferProgress>? progress=null,CancellationToken ct=default)
     {
-        Authenticity.Validate(manifest,true);var bad=new List<Core.ReleaseFile>();long checkedBytes=0,total=manifest.Files.Sum(f=>f.Size);
+        Authenticity.Validate(manifest,true);var bad=new List<ReleaseFile>();long checkedBytes=0,total=manifest.Files.Sum(f=>f.Size);
         foreach(var f in manifest.Files)
         {
             ct.ThrowIfCancellationRequested();
@@ -50,7 +50,7 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
         // Any interrupted earlier install is finished or undone before the new one reads installed
         // state.
         RecoverLocked();
-        var release=Authenticity.Verify<Core.ReleaseManifest>(envelope,trust);Authenticity.Validate(release,false);
+        var release=Authenticity.Verify<ReleaseManifest>(envelope,trust);Authenticity.Validate(release,false);
         if(Versions.Parse(release.MinLauncherVersion)>Versions.Launcher)throw new IOException("Atualize o launcher antes de instalar esta versão do jogo.");
         var previous=Installed();
         if(previous is not null)
@@ -92,9 +92,9 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
     }
     void ValidateJournal(InstallJournal journal)
     {
-        var incoming=Authenticity.Verify<Core.ReleaseManifest>(journal.Incoming,trust);Authenticity.Validate(incoming,true);
+        var incoming=Authenticity.Verify<ReleaseManifest>(journal.Incoming,trust);Authenticity.Validate(incoming,true);
         var allowed=incoming.Files.Select(f=>f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        if(journal.Previous is not null){var previous=Authenticity.Verify<Core.ReleaseManifest>(journal.Previous,trust);Authenticity.Validate(previous,true);allowed.UnionWith(previous.Files.Select(f=>f.Path));}
+        if(journal.Previous is not null){var previous=Authenticity.Verify<ReleaseManifest>(journal.Previous,trust);Authenticity.Validate(previous,true);allowed.UnionWith(previous.Files.Select(f=>f.Path));}
         if(journal.Phase is not("applying" or "committed"))throw new InvalidDataException("Journal inválido.");
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Every journal path must belong to one of the signed manifests and appear once, so a
@@ -115,11 +115,11 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
         }
         if(journal.Previous is null){if(File.Exists(Meta("installed.json")))File.Delete(Meta("installed.json"));}else SafePaths.WriteAtomic(Meta("installed.json"),journal.Previous);
     }
-    int CommitLocked(string raw,string stage,List<Core.ReleaseFile> missing,(Core.ReleaseManifest Release,string Raw)? previous)
+    int CommitLocked(string raw,string stage,List<ReleaseFile> missing,(ReleaseManifest Release,string Raw)? previous)
     {
-        var incoming=Authenticity.Verify<Core.ReleaseManifest>(raw,trust);
+        var incoming=Authenticity.Verify<ReleaseManifest>(raw,trust);
         var keep=incoming.Files.Select(f=>f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var removals=previous is null?new List<Core.ReleaseFile>():previous.Value.Release.Files.Where(f=>!keep.Contains(f.Path)).ToList();
+        var removals=previous is null?new List<ReleaseFile>():previous.Value.Release.Files.Where(f=>!keep.Contains(f.Path)).ToList();
         // Checked again after the download because the client may have been started while files
         // were being fetched.
         if(previous is not null&&IsGameRunning(Root,previous.Value.Release.EntryPoint))throw new IOException("O cliente foi aberto durante o download. Feche-o e tente novamente.");
@@ -162,7 +162,7 @@ public sealed class Installer(string root, TrustConfig trust, Func<string, long>
         return removals.Count;
     }
     public void CleanTemporary(){using var gate=Lock();RecoverLocked();var d=Meta("downloads");if(Directory.Exists(d))SafePaths.DeleteTree(Root,".fenrato/downloads");}
-    public async Task<Process> PlayAsync(Core.ReleaseManifest latest,CancellationToken ct=default)
+    public async Task<Process> PlayAsync(ReleaseManifest latest,CancellationToken ct=default)
     {
         using var gate=Lock();RecoverLocked();var installed=Installed()??throw new IOException("Instale o cliente primeiro.");
         if(!Versions.CanPlay(installed.Release,latest))throw new IOException("Atualização obrigatória: instale a versão compatível.");
