@@ -45,7 +45,7 @@ public sealed class ApiClient : IDisposable
             // Failure bodies are read as JSON with an "error" string; any parse failure or missing
             // key falls back to a message carrying the HTTP status code.
             try { message = Json.Read<Dictionary<string, JsonElement>>(raw)["error"].GetString() ?? "Solicitação recusada."; }
-            catch { message = "Servi\u00E7o indispon\u00EDvel (HTTP " + (int)response.StatusCode + ")."; }
+            catch { message = "Serviço indisponível (HTTP " + (int)response.StatusCode + ")."; }
             throw new HttpRequestException(message, null, response.StatusCode);
         }
         return Json.Read<T>(raw);
@@ -106,7 +106,7 @@ public sealed class ApiClient : IDisposable
                 throw new HttpRequestException("Download recusado (HTTP " + (int)response.StatusCode + ").", null, response.StatusCode);
             // A partial reply must start exactly at the local file length, or the appended bytes
             // would be misplaced.
-            if (response.StatusCode == HttpStatusCode.PartialContent && (response.Content.Headers.ContentRange?.From != offset))
+            if (response.StatusCode == HttpStatusCode.PartialContent && response.Content.Headers.ContentRange?.From != offset)
                 throw new IOException("Resposta de retomada inválida.");
             // A full 200 reply ignores the range, so the file is rewritten from the start.
             if (response.StatusCode == HttpStatusCode.OK) offset = 0;
