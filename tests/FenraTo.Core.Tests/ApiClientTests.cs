@@ -45,7 +45,7 @@ public class ApiClientTests
         var staged = Path.Combine(root, ".fenrato/downloads/game-1/data/a.bin");
         Directory.CreateDirectory(Path.GetDirectoryName(staged)!);
         File.WriteAllText(staged, "xx");
-        using var api = await stand.Signed();
+        using var api = await stand.SignedIn();
         var raw = await stand.Raw("game-1");
         await new Installer(root, stand.Trust).InstallAsync(raw, api, 64, null);
         Assert.Equal("aaaa", File.ReadAllText(Path.Combine(root, "data/a.bin")));

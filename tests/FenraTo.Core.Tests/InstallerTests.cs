@@ -7,7 +7,7 @@ public class InstallerTests
 
     async Task<InstallReport> Install(string release, Installer? installer = null)
     {
-        using var api = await stand.Signed();
+        using var api = await stand.SignedIn();
         return await (installer ?? new Installer(root, stand.Trust)).InstallAsync(await stand.Raw(release), api, 0, null);
     }
 

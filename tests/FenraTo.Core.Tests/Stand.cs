@@ -40,7 +40,7 @@ sealed class Stand
         File.WriteAllText(Path.Combine(folder, "release.json"), Json.Write(new { kind, channel, version = "1." + sequence + ".0", sequence, minPlayableVersion = "1.0.0", minLauncherVersion, mandatory, entryPoint = files.Keys.First(), notes = "" }));
     }
 
-    public async Task<ApiClient> Signed()
+    public async Task<ApiClient> SignedIn()
     {
         var api = new ApiClient(Trust);
         api.Token = (await api.SendAsync<SessionReply>("session", new { })).Token;
