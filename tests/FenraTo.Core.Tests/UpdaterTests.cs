@@ -30,7 +30,10 @@ public class UpdaterTests
         Assert.Contains("Origem de atualização não autorizada.", await Apply("launcher-1", "http://127.0.0.1:1/"));
         Assert.Contains("DPAPI exige Windows.", await Apply("launcher-1", trusted));
         // A root the parser rejects still ends with the note, under the updater's own folder.
+        // Deleted first, so a note left by an earlier run cannot pass for this one.
+        var ownNote = Path.Combine(AppContext.BaseDirectory, "state", "updater-error.txt");
+        if (File.Exists(ownNote)) File.Delete(ownNote);
         Assert.Equal(1, await Run("", trusted));
-        Assert.Contains("Autoatualização não concluída", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state", "updater-error.txt")));
+        Assert.Contains("Autoatualização não concluída", File.ReadAllText(ownNote));
     }
 }
